@@ -455,13 +455,13 @@ namespace OneWayFacility
                             );
 
                             // The seal only starts when a route from this door to the main
-                            // entrance is judged Safe. A null result counts as a failure.
+                            // entrance is judged Clear. A null result counts as a failure.
                             Plugin.RouteSafetyResult entrySafetyResult = Plugin.ResolveRouteSafety(
                                 insideDoor,
                                 entryConnectedMainInsideDoor
                             );
 
-                            if (entrySafetyResult == null || entrySafetyResult.Verdict != Plugin.RouteSafetyVerdict.Safe)
+                            if (entrySafetyResult == null || entrySafetyResult.Verdict != Plugin.RouteSafetyVerdict.Clear)
                             {
                                 Plugin.LogRouteSafetyFailure(
                                     "entry",
@@ -604,7 +604,7 @@ namespace OneWayFacility
                 EntranceTeleport finalMainInsideDoor = Plugin.FindMainInsideDoor();
                 Plugin.RouteSafetyResult finalSafetyResult = Plugin.ResolveRouteSafety(insideDoor, finalMainInsideDoor);
 
-                if (finalSafetyResult == null || finalSafetyResult.Verdict != Plugin.RouteSafetyVerdict.Safe)
+                if (finalSafetyResult == null || finalSafetyResult.Verdict != Plugin.RouteSafetyVerdict.Clear)
                 {
                     Plugin.LogRouteSafetyFailure(
                         "final",
