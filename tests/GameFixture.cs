@@ -3,6 +3,7 @@ using GameNetcodeStuff;
 using OneWayFacility.Example;
 using System;
 using System.IO;
+using System.Text.RegularExpressions;
 using UnityEngine;
 using Xunit;
 
@@ -101,6 +102,14 @@ namespace OneWayFacility.Tests
             }
 
             return Game.Log.ToString().Substring(start);
+        }
+
+        /// <summary>
+        /// The inside fire exit that Force One picked, from the load's log.
+        /// </summary>
+        protected static int PooledExit(string log)
+        {
+            return int.Parse(Regex.Match(log, @"selected indoor Fire Exit ID (\d+)").Groups[1].Value);
         }
 
         protected static EntranceTeleport Door(int id, bool outside = false)

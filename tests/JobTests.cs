@@ -115,7 +115,7 @@ namespace OneWayFacility.Tests
         {
             Plugin.ForceOneFireExit.Value = true;
             string log = Run("load");
-            int pooled = int.Parse(Regex.Match(log, @"selected indoor Fire Exit ID (\d+)").Groups[1].Value);
+            int pooled = PooledExit(log);
             int other = pooled == 1 ? 3 : 1;
 
             foreach (int id in new int[] { 1, 2, 3, 4 })
@@ -220,7 +220,7 @@ namespace OneWayFacility.Tests
         {
             Plugin.ForceOneFireExit.Value = true;
             string log = Run("load");
-            int pooled = int.Parse(Regex.Match(log, @"selected indoor Fire Exit ID (\d+)").Groups[1].Value);
+            int pooled = PooledExit(log);
             int other = pooled == 1 ? 3 : 1;
 
             log = Run("enter " + other, "ship", "wait 4");

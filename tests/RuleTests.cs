@@ -68,15 +68,14 @@ namespace OneWayFacility.Tests
         public void ForceOne_PickIsTheSameForTheSameLevelInAnyOrder()
         {
             Plugin.ForceOneFireExit.Value = true;
-            string pattern = @"selected indoor Fire Exit ID (\d+)";
-            string first = Regex.Match(Run("load"), pattern).Groups[1].Value;
+            int first = PooledExit(Run("load"));
 
-            Assert.Equal(first, Regex.Match(Run("load"), pattern).Groups[1].Value);
+            Assert.Equal(first, PooledExit(Run("load")));
 
             // The same level with fire exit 1 created last.
             UseLevel(WithoutDoors(GameFixture.SampleText, 1) + "\ndoor 1 outside 10 0 -20\ndoor 1 inside 12 -50 2\n");
 
-            Assert.Equal(first, Regex.Match(Run("load"), pattern).Groups[1].Value);
+            Assert.Equal(first, PooledExit(Run("load")));
         }
 
         [Theory]
