@@ -163,7 +163,6 @@ namespace BepInEx.Configuration
 
     public abstract class ConfigEntryBase
     {
-        internal string Section;
         internal string Key;
         internal ConfigDescription Description;
         internal object DefaultValue;
@@ -235,7 +234,6 @@ namespace BepInEx.Configuration
             }
 
             ConfigEntry<T> entry = new ConfigEntry<T>();
-            entry.Section = section;
             entry.Key = key;
             entry.Description = configDescription;
             entry.DefaultValue = defaultValue;
