@@ -368,7 +368,7 @@ namespace OneWayFacility
             return true;
         }
 
-        static void Postfix(EntranceTeleport __instance, TeleportState __state)
+        static void Postfix(EntranceTeleport __instance, TeleportState __state, bool __runOriginal)
         {
             // The remap is undone before any early return below, so a skipped path can never leave
             // the door pointing elsewhere.
@@ -376,6 +376,12 @@ namespace OneWayFacility
             {
                 RestoreTeleportDestination(__instance, __state);
                 __instance.entranceId = __state.OriginalEntranceId;
+            }
+
+            // A use that Prefix refused moved nobody, so it is neither an entry nor an exit.
+            if (!__runOriginal)
+            {
+                return;
             }
 
             if (Plugin.IsModDisabledForCurrentContent())
@@ -585,7 +591,7 @@ namespace OneWayFacility
                 remaining -= waitTime;
             }
 
-            // The route is checked again after the countdown, so a route that is no longer Safe at
+            // The route is checked again after the countdown, so a route that is no longer Clear at
             // that point leaves the door open.
             bool ignoreDeadendsEnabled = Plugin.ShouldBypassRouteSafetyForDoor(insideDoor);
 

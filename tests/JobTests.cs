@@ -7,7 +7,7 @@ using Xunit;
 namespace OneWayFacility.Tests
 {
     /// <summary>
-    /// One test a job of shared/JOBS.md, through the start's host and the loaded plugin.
+    /// One test per job, through the start's host and the loaded plugin.
     /// </summary>
     public sealed class JobTests : GameTest
     {
@@ -169,7 +169,15 @@ namespace OneWayFacility.Tests
 
             Assert.Equal("[Key] Override Seal : [LMB]", Trigger(1).hoverTip);
 
-            string log = Run("exit 1");
+            Run("drop", "exit 1");
+
+            AssertAt(Door(1));
+            Assert.False(Plugin.HasEscapedThisRun);
+
+            Run("wait 0.2");
+            AssertSealed(1);
+
+            string log = Run("hold Key", "wait 0.2", "exit 1");
 
             AssertAt(Door(1, true));
             Assert.Contains("Key used! Consuming key and overriding seal.", log);
