@@ -114,15 +114,7 @@ namespace OneWayFacility.Tests
 
         protected static EntranceTeleport Door(int id, bool outside = false)
         {
-            foreach (EntranceTeleport door in UnityEngine.Object.FindObjectsOfType<EntranceTeleport>())
-            {
-                if (door.entranceId == id && door.isEntranceToBuilding == outside)
-                {
-                    return door;
-                }
-            }
-
-            return null;
+            return outside ? Plugin.FindOutsideDoor(id) : Plugin.FindInsideDoor(id);
         }
 
         protected static InteractTrigger Trigger(int id)
