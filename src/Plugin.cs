@@ -1106,7 +1106,7 @@ namespace OneWayFacility
             }
 
             Vector3 direction = delta / distance;
-            float unsuppportedRun = 0f;
+            float unsupportedRun = 0f;
 
             // The line is walked in 0.1-unit steps, probing the NavMesh within 0.25 units at each
             // step. Any supported sample resets the run, so only one continuous unsupported
@@ -1122,13 +1122,13 @@ namespace OneWayFacility
 
                 if (hasSupport)
                 {
-                    unsuppportedRun = 0f;
+                    unsupportedRun = 0f;
                     continue;
                 }
 
-                unsuppportedRun += RouteSeamSampleStep;
+                unsupportedRun += RouteSeamSampleStep;
 
-                if (unsuppportedRun > RouteMaximumSeamGap)
+                if (unsupportedRun > RouteMaximumSeamGap)
                 {
                     return false;
                 }
