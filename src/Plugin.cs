@@ -1154,7 +1154,7 @@ namespace OneWayFacility
                 // These are twelve directions 30 degrees apart on a horizontal circle of radius 2
                 // around the break point. Each raw point is then snapped to the NavMesh within
                 // another 2 units.
-                float angle = (float)i * (360f / RouteHopSampleAngles) * Mathf.Deg2Rad;
+                float angle = i * (360f / RouteHopSampleAngles) * Mathf.Deg2Rad;
 
                 Vector3 rawCandidate = breakPoint + new Vector3(
                     Mathf.Cos(angle) * RouteHopRadius,
@@ -1393,10 +1393,8 @@ namespace OneWayFacility
                         return result;
                     }
 
-                    Vector3 breakPoint = partialEnd;
-
                     float currentDistance = Vector3.Distance(currentStart, mainNavMeshPosition);
-                    float breakDistance = Vector3.Distance(breakPoint, mainNavMeshPosition);
+                    float breakDistance = Vector3.Distance(partialEnd, mainNavMeshPosition);
 
                     // This rejects recovery that would carry on from a point much further from the
                     // target. Example: currentStart is 20 units from the Main Entrance and the
@@ -1412,7 +1410,7 @@ namespace OneWayFacility
                     Vector3 bridgeCandidate;
 
                     bool foundBridge = TryFindRouteSafetyBridgeCandidate(
-                        breakPoint,
+                        partialEnd,
                         mainNavMeshPosition,
                         out bridgeCandidate);
 
