@@ -30,7 +30,7 @@ namespace OneWayFacility
         public static ConfigEntry<bool> KeysCanUnlockEntryDoor;
         public static ConfigEntry<float> DoorSealTimer;
 
-        // --- ENHANCED STATE ---
+        // --- LEVEL STATE ---
         public static int PooledInsideFireExitId = -1;
         /// <summary>
         /// IDs of fire exits with no complete NavMesh path to the Main Entrance on the current
@@ -1615,8 +1615,7 @@ namespace OneWayFacility
                 return;
             }
 
-            // Enhanced behavior:
-            // dead-end fire exits are never distance-removed.
+            // Dead-end fire exits are never distance-removed.
             if (info.IsDeadEnd)
             {
                 return;
